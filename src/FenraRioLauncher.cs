@@ -467,6 +467,7 @@ internal static class FenraRioLauncher
             {
                 BeginStartupUpdateCheck();
                 LoadNewsAsync();
+                LauncherAlert72.LoadAndShowAsync(this, _clientBuild, _activeLanguage);
             };
         }
 
@@ -596,6 +597,7 @@ internal static class FenraRioLauncher
                 ApplyLanguagePreference(true);
                 // The news is reloaded so it matches the newly chosen language.
                 LoadNewsAsync();
+                LauncherAlert72.RefreshLanguage(this, _clientBuild, _activeLanguage);
             };
             _languageMenu.Items.Add(item);
         }
@@ -1582,7 +1584,7 @@ internal static class FenraRioLauncher
             int markerIndex = -1;
             // The upper bound leaves room for the marker, its zero terminator, one more byte and
             // the two value bytes, so every later index stays inside the array.
-            for (int i = 0; i <= bytes.Length - markerBytes.Length - 3; i++)
+            for (int i = 0; i <= bytes.Length - markerBytes.Length - 4; i++)
             {
                 bool same = true;
                 for (int j = 0; j < markerBytes.Length; j++)
@@ -1613,7 +1615,7 @@ internal static class FenraRioLauncher
 
             // The value goes one byte past the terminator. For a marker at index 100 the marker
             // fills 100–117, the terminator is 118, and the count is written at 120–121.
-            int offsetPosition = markerIndex + markerBytes.Length + 1;
+            int offsetPosition = markerIndex + markerBytes.Length + 2;
             byte[] onlineBytes = BitConverter.GetBytes(online);
             // Opening the file for writing keeps its length and only overwrites the two bytes at
             // the chosen position.

@@ -1,0 +1,74 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+
+/// <summary>
+/// The launcher notice only talks to the project's own site: its downloads and the links it
+/// opens must be absolute https URLs on fenrario.example or one of its subdomains.
+/// </summary>
+internal static class Build72Security
+{
+    private const string TrustedHost = "fenrario.example";
+
+    /// <summary>
+    /// Sets both the request timeout and the read/write timeout, in milliseconds, like the
+    /// launcher's TimeoutWebClient, and refuses any address that IsTrustedHttpsUrl rejects.
+    /// </summary>
+    internal sealed class StrictWebClient : WebClient
+    {
+        private readonly int _timeout;
+
+        internal StrictWebClient(int timeout)
+        {
+            _timeout = timeout;
+        }
+
+        protected override WebRequest GetWebRequest(Uri address)
+        {
+            if (address == null || !IsTrustedHttpsUrl(address.AbsoluteUri))
+            {
+                throw new WebException("The address is not on the trusted site: " + address);
+            }
+
+            WebRequest request = base.GetWebRequest(address);
+            request.Timeout = _timeout;
+            HttpWebRequest http = request as HttpWebRequest;
+            if (http != null)
+            {
+                http.ReadWriteTimeout = _timeout;
+            }
+            return request;
+        }
+    }
+
+    internal static bool IsTrustedHttpsUrl(string url)
+    {
+        Uri uri;
+        if (String.IsNullOrEmpty(url) || !Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps)
+        {
+            return false;
+        }
+
+        string host = uri.Host.ToLowerInvariant();
+        return host == TrustedHost || host.EndsWith("." + TrustedHost, StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Opens the URL with the shell, like OpenExternalUrl in the launcher, and does nothing for a
+    /// URL that IsTrustedHttpsUrl rejects.
+    /// </summary>
+    internal static void OpenTrustedUrl(string url)
+    {
+        if (!IsTrustedHttpsUrl(url))
+        {
+            return;
+        }
+        try
+        {
+            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+        }
+        catch
+        {
+        }
+    }
+}
