@@ -1613,8 +1613,8 @@ internal static class FenraRioLauncher
                 return;
             }
 
-            // The value goes one byte past the terminator. For a marker at index 100 the marker
-            // fills 100–117, the terminator is 118, and the count is written at 120–121.
+            // The value goes after the terminator and one more byte. For a marker at index 100 the
+            // marker fills 100–117, the terminator is 118, and the count is written at 120–121.
             int offsetPosition = markerIndex + markerBytes.Length + 2;
             byte[] onlineBytes = BitConverter.GetBytes(online);
             // Opening the file for writing keeps its length and only overwrites the two bytes at
