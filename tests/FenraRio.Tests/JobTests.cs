@@ -218,10 +218,11 @@ public class JobTests
         }
 
         string log = Path.Combine(Launcher.DataDir, "launcher-alert.log");
-        int remembered = File.ReadAllText(log).Split('\n').Count(l => l.Contains("dismissal remembered; id=n-1"));
+        Func<int> remembered = () => File.ReadAllText(log).Split('\n').Count(l => l.Contains("dismissal remembered; id=n-1"));
+        int before = remembered();
         using (Form next = Launcher.Open())
         {
-            Launcher.PumpUntil(() => File.ReadAllText(log).Split('\n').Count(l => l.Contains("dismissal remembered; id=n-1")) > remembered);
+            Launcher.PumpUntil(() => remembered() > before);
             Assert.Null(Launcher.Get<Panel>(Launcher.Alert, "_overlay"));
         }
     }
