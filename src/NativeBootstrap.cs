@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -291,28 +293,63 @@ internal static class NativeBootstrap
             throw new InvalidDataException("Cannot open the update ZIP.");
         }
 
+        // The length of every file in the archive, by the path the shell extracts it to.
+        var expected = new Dictionary<string, long>();
+        using (var archive = ZipFile.OpenRead(zipPath))
+        {
+            foreach (var entry in archive.Entries)
+            {
+                if (entry.Name.Length > 0)
+                {
+                    expected[Path.Combine(destination, entry.FullName)] = entry.Length;
+                }
+            }
+        }
+
         var items = source.GetType().InvokeMember("Items", BindingFlags.InvokeMethod, null, source, null);
         // Flags 4 and 16 are Shell CopyHere options that suppress the progress dialog and answer
         // yes to every prompt; without them the hidden helper could block on a dialog nobody sees.
         target.GetType().InvokeMember("CopyHere", BindingFlags.InvokeMethod, null, target, new object[] { items, 4 | 16 });
 
-        // CopyHere returns before extraction finishes, so completion is inferred by polling for
-        // client-version.json for up to five minutes.
+        // CopyHere returns before extraction finishes, so completion is inferred by polling, for up
+        // to five minutes, for client-version.json and for every file of the archive at its full
+        // length with no writer left on it.
         var deadline = DateTime.UtcNow.AddMinutes(5);
         while (DateTime.UtcNow < deadline)
         {
             var files = Directory.GetFiles(destination, "client-version.json", SearchOption.AllDirectories);
-            if (files.Length > 0)
+            if (files.Length > 0 && IsExtractionComplete(expected))
             {
-                // The marker file may appear before the rest of the archive is written; the
-                // one-second pause gives the shell time to finish the remaining files.
-                Thread.Sleep(1000);
                 return;
             }
             Thread.Sleep(250);
         }
 
         throw new TimeoutException("Update extraction timed out.");
+    }
+
+    private static bool IsExtractionComplete(Dictionary<string, long> expected)
+    {
+        foreach (var pair in expected)
+        {
+            // A file the shell is still writing is shorter than its entry or still open, and an
+            // open that shares nothing then fails.
+            try
+            {
+                using (var stream = new FileStream(pair.Key, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    if (stream.Length != pair.Value)
+                    {
+                        return false;
+                    }
+                }
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+        return true;
     }
 
     private static string FindPayloadRoot(string extractPath)

@@ -188,7 +188,7 @@ public class JobTests
         using (Form form = Launcher.Open())
         {
             Launcher.Click(form, "_playButton");
-            Launcher.PumpUntil(() => form.IsDisposed && File.Exists(gameLog));
+            Launcher.PumpUntil(() => form.IsDisposed && File.Exists(gameLog) && new FileInfo(gameLog).Length > 0);
         }
 
         Assert.StartsWith("FenraRioGame started", File.ReadAllText(gameLog));
