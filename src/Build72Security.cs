@@ -11,17 +11,11 @@ internal static class Build72Security
     private const string TrustedHost = "fenrario.example";
 
     /// <summary>
-    /// Sets both the request timeout and the read/write timeout, in milliseconds, like the
-    /// launcher's TimeoutWebClient, and refuses any address that IsTrustedHttpsUrl rejects.
+    /// The launcher's TimeoutWebClient, refusing any address that IsTrustedHttpsUrl rejects.
     /// </summary>
-    internal sealed class StrictWebClient : WebClient
+    internal sealed class StrictWebClient : FenraRioLauncher.LauncherForm.TimeoutWebClient
     {
-        private readonly int _timeout;
-
-        internal StrictWebClient(int timeout)
-        {
-            _timeout = timeout;
-        }
+        internal StrictWebClient(int timeout) : base(timeout) {}
 
         protected override WebRequest GetWebRequest(Uri address)
         {
@@ -30,14 +24,7 @@ internal static class Build72Security
                 throw new WebException("The address is not on the trusted site: " + address);
             }
 
-            WebRequest request = base.GetWebRequest(address);
-            request.Timeout = _timeout;
-            HttpWebRequest http = request as HttpWebRequest;
-            if (http != null)
-            {
-                http.ReadWriteTimeout = _timeout;
-            }
-            return request;
+            return base.GetWebRequest(address);
         }
     }
 

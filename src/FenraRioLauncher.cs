@@ -70,7 +70,7 @@ internal static class FenraRioLauncher
 
     private static readonly HashSet<string> SupportedLauncherLanguages = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "ru", "en", "es", "ro", "zh" };
 
-    private sealed class LauncherForm : Form
+    internal sealed class LauncherForm : Form
     {
         /// <summary>
         /// Config.ini stores a resolution as an index into this array, so reordering or inserting
@@ -1834,7 +1834,7 @@ internal static class FenraRioLauncher
         /// WebClient has no timeout setting, so this sets both the request timeout and the
         /// read/write timeout, in milliseconds, on every request.
         /// </summary>
-        private sealed class TimeoutWebClient : WebClient
+        internal class TimeoutWebClient : WebClient
         {
             private readonly int _timeout;
 
