@@ -747,7 +747,7 @@ internal static class FenraRioLauncher
         {
             // Aspect ratios within 0.03 of a common ratio get its name. Anything else prints as a
             // decimal; for example, 1366×768 is about 1.779 and is labelled "16:9".
-            double aspect = (double)size.Width / (double)size.Height;
+            double aspect = (double)size.Width / size.Height;
             if (Math.Abs(aspect - (4d / 3d)) < 0.03) return "4:3";
             if (Math.Abs(aspect - (5d / 4d)) < 0.03) return "5:4";
             if (Math.Abs(aspect - (16d / 9d)) < 0.03) return "16:9";
@@ -1047,7 +1047,7 @@ internal static class FenraRioLauncher
             }
             Size size = ResolutionValues[resolutionIndex];
             Rectangle area = new Rectangle(12, 8, Math.Max(1, _resolutionPreview.ClientSize.Width - 24), Math.Max(1, _resolutionPreview.ClientSize.Height - 16));
-            double aspect = (double)size.Width / (double)size.Height;
+            double aspect = (double)size.Width / size.Height;
             int width = area.Width;
             int height = Math.Max(1, (int)Math.Round(width / aspect));
             if (height > area.Height)
@@ -1886,7 +1886,7 @@ internal static class FenraRioLauncher
                 {
                     string title = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1]));
                     string url = Encoding.UTF8.GetString(Convert.FromBase64String(parts[2]));
-                    if (IsNullOrWhiteSpaceCompat(title) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) == false)
+                    if (IsNullOrWhiteSpaceCompat(title) || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -1973,7 +1973,7 @@ internal static class FenraRioLauncher
             }
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
             }
             catch
             {
