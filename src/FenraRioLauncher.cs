@@ -660,19 +660,15 @@ internal static class FenraRioLauncher
                     error = ex.Message;
                 }
 
-                // The results are copied into locals just for the UI callback, so it reads only
-                // what this check produced.
-                int checkedRemoteBuild = remoteBuild;
-                string checkedError = error;
                 SafeUi(delegate
                 {
                     // A failed check leaves remoteBuild at -1. Since _clientBuild is 0 or more, a
                     // failure can never trigger an update.
-                    if (checkedRemoteBuild > _clientBuild)
+                    if (remoteBuild > _clientBuild)
                     {
                         _startupStatusOverride = CurrentTexts.InstallingUpdate;
                         Invalidate();
-                        LaunchStartupUpdaterAndClose(checkedRemoteBuild);
+                        LaunchStartupUpdaterAndClose(remoteBuild);
                         return;
                     }
 
@@ -680,7 +676,7 @@ internal static class FenraRioLauncher
                     _settingsButton.Enabled = true;
                     // A successful check clears the override, so the normal status text shows
                     // again.
-                    _startupStatusOverride = string.IsNullOrEmpty(checkedError) ? string.Empty : CurrentTexts.UpdateCheckFailed;
+                    _startupStatusOverride = string.IsNullOrEmpty(error) ? string.Empty : CurrentTexts.UpdateCheckFailed;
                     Invalidate();
                 });
             });
