@@ -1222,10 +1222,10 @@ internal static class FenraRioLauncher
                 string localDirectory = Path.Combine(Path.Combine(_baseDirectory, "Data"), "Local");
                 string desired = GetDesiredGameLanguage();
                 string selectedNpc = Path.Combine(localDirectory, "NPCName_" + desired + ".txt");
-                string kornNpc = Path.Combine(localDirectory, "NPCName(kor).txt");
+                string korNpc = Path.Combine(localDirectory, "NPCName(kor).txt");
                 if (File.Exists(selectedNpc))
                 {
-                    File.Copy(selectedNpc, kornNpc, true);
+                    File.Copy(selectedNpc, korNpc, true);
                 }
             }
             catch
