@@ -261,7 +261,7 @@ internal static class FenraRioLauncher
             _newsPanel.Controls.Add(_allNewsLink);
             _newsPanel.Controls.Add(_newsStatus);
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < _newsLinks.Length; i++)
             {
                 Label dateLabel = new Label();
                 dateLabel.Bounds = new Rectangle(12, 43 + (i * 57), 58, 38);
@@ -1774,14 +1774,14 @@ internal static class FenraRioLauncher
                 return;
             }
 
-            int count = Math.Min(3, items != null ? items.Length : 0);
+            int count = Math.Min(_newsLinks.Length, items != null ? items.Length : 0);
             _newsStatus.Visible = count == 0;
             if (count == 0)
             {
                 _newsStatus.Text = NewsUnavailableText();
             }
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < _newsLinks.Length; i++)
             {
                 if (i >= count)
                 {
