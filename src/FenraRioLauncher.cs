@@ -17,11 +17,6 @@ internal static class FenraRioLauncher
 {
     private const string AutoLanguage = "auto";
 
-    private static bool IsNullOrWhiteSpaceCompat(string value)
-    {
-        return value == null || value.Trim().Length == 0;
-    }
-
     [STAThread]
     private static void Main(string[] args)
     {
@@ -41,7 +36,7 @@ internal static class FenraRioLauncher
     /// </summary>
     public static string MapCultureToLanguage(string cultureName)
     {
-        if (IsNullOrWhiteSpaceCompat(cultureName))
+        if (string.IsNullOrWhiteSpace(cultureName))
         {
             return "en";
         }
@@ -1076,7 +1071,7 @@ internal static class FenraRioLauncher
                 }
 
                 string text = File.ReadAllText(_launcherIniPath, Encoding.Default).Trim();
-                if (IsNullOrWhiteSpaceCompat(text))
+                if (string.IsNullOrWhiteSpace(text))
                 {
                     return AutoLanguage;
                 }
@@ -1121,7 +1116,7 @@ internal static class FenraRioLauncher
             try
             {
                 CultureInfo current = CultureInfo.CurrentUICulture;
-                if (current != null && !IsNullOrWhiteSpaceCompat(current.Name))
+                if (current != null && !string.IsNullOrWhiteSpace(current.Name))
                 {
                     return MapCultureToLanguage(current.Name);
                 }
@@ -1133,7 +1128,7 @@ internal static class FenraRioLauncher
             try
             {
                 CultureInfo installed = CultureInfo.InstalledUICulture;
-                if (installed != null && !IsNullOrWhiteSpaceCompat(installed.Name))
+                if (installed != null && !string.IsNullOrWhiteSpace(installed.Name))
                 {
                     return MapCultureToLanguage(installed.Name);
                 }
@@ -1529,7 +1524,7 @@ internal static class FenraRioLauncher
                     string json = File.ReadAllText(path, Encoding.UTF8);
                     Match versionMatch = Regex.Match(json, "\\\"version\\\"\\s*:\\s*\\\"([^\\\"]+)\\\"", RegexOptions.IgnoreCase);
                     Match buildMatch = Regex.Match(json, "\\\"build\\\"\\s*:\\s*(\\d+)", RegexOptions.IgnoreCase);
-                    if (versionMatch.Success && !IsNullOrWhiteSpaceCompat(versionMatch.Groups[1].Value))
+                    if (versionMatch.Success && !string.IsNullOrWhiteSpace(versionMatch.Groups[1].Value))
                     {
                         _clientVersionText = versionMatch.Groups[1].Value.Trim();
                     }
@@ -1795,7 +1790,7 @@ internal static class FenraRioLauncher
                 {
                     string title = ShortenNewsTitle(DecodeNewsTitle(item), 72);
                     string dateText = FormatNewsDate(item.date);
-                    if (IsNullOrWhiteSpaceCompat(title)) title = "FenraRio news";
+                    if (string.IsNullOrWhiteSpace(title)) title = "FenraRio news";
                     _newsLinks[i].Text = title;
                     _newsLinks[i].Tag = item.url;
                     _newsDates[i].Text = dateText;
@@ -1860,7 +1855,7 @@ internal static class FenraRioLauncher
         private static NewsItem[] ParseNewsPayload(string payload)
         {
             List<NewsItem> items = new List<NewsItem>();
-            if (IsNullOrWhiteSpaceCompat(payload))
+            if (string.IsNullOrWhiteSpace(payload))
             {
                 return items.ToArray();
             }
@@ -1882,7 +1877,7 @@ internal static class FenraRioLauncher
                 {
                     string title = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1]));
                     string url = Encoding.UTF8.GetString(Convert.FromBase64String(parts[2]));
-                    if (IsNullOrWhiteSpaceCompat(title) || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                    if (string.IsNullOrWhiteSpace(title) || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -1906,7 +1901,7 @@ internal static class FenraRioLauncher
             {
                 return string.Empty;
             }
-            if (!IsNullOrWhiteSpaceCompat(item.title_b64))
+            if (!string.IsNullOrWhiteSpace(item.title_b64))
             {
                 try
                 {
@@ -1924,7 +1919,7 @@ internal static class FenraRioLauncher
             // Whitespace runs collapse to single spaces before measuring. A longer title is cut to
             // max-1 characters plus an ellipsis, so with max 72 the result is at most 72
             // characters.
-            string text = IsNullOrWhiteSpaceCompat(value) ? "—" : Regex.Replace(value.Trim(), "\\s+", " ");
+            string text = string.IsNullOrWhiteSpace(value) ? "—" : Regex.Replace(value.Trim(), "\\s+", " ");
             if (text.Length <= max)
             {
                 return text;
@@ -1963,7 +1958,7 @@ internal static class FenraRioLauncher
         /// </summary>
         private static void OpenExternalUrl(string url)
         {
-            if (IsNullOrWhiteSpaceCompat(url) || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrWhiteSpace(url) || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
