@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Net;
 
 /// <summary>
@@ -41,21 +40,14 @@ internal static class Build72Security
     }
 
     /// <summary>
-    /// Opens the URL with the shell, like OpenExternalUrl in the launcher, and does nothing for a
-    /// URL that IsTrustedHttpsUrl rejects.
+    /// Opens the URL through the launcher's OpenExternalUrl, and does nothing for a URL that
+    /// IsTrustedHttpsUrl rejects.
     /// </summary>
     internal static void OpenTrustedUrl(string url)
     {
-        if (!IsTrustedHttpsUrl(url))
+        if (IsTrustedHttpsUrl(url))
         {
-            return;
-        }
-        try
-        {
-            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
-        }
-        catch
-        {
+            FenraRioLauncher.LauncherForm.OpenExternalUrl(url);
         }
     }
 }

@@ -1953,10 +1953,10 @@ internal static class FenraRioLauncher
         }
 
         /// <summary>
-        /// Only https URLs are opened, which covers both the news links and the all-news link;
-        /// anything else does nothing.
+        /// Only https URLs are opened, which covers the news links, the all-news link and the
+        /// notice's details link; anything else does nothing.
         /// </summary>
-        private static void OpenExternalUrl(string url)
+        internal static void OpenExternalUrl(string url)
         {
             if (string.IsNullOrWhiteSpace(url) || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
